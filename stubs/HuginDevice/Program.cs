@@ -6,6 +6,8 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 if (args.Length < 4)
@@ -18,6 +20,7 @@ string serialNo = deviceSettings["serialNo"]?.GetValue<string>() ?? "";
 int devicePort = int.Parse(args[1]), gatewayPort = int.Parse(args[2]);
 string tsmToken = args[3];
 
+var relaxed = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var sync = new object();
 var accessTokens = new HashSet<string>();
 JsonObject openDocument = null;
@@ -166,7 +169,7 @@ app.Run(async ctx =>
     Console.WriteLine($"{ctx.Request.Method} {ctx.Request.Path} → {result.status}");
     ctx.Response.StatusCode = result.status;
     ctx.Response.ContentType = "application/json";
-    await ctx.Response.WriteAsync(result.answer.ToJsonString());
+    await ctx.Response.WriteAsync(result.answer.ToJsonString(relaxed));
 });
 
 Console.WriteLine($"Hugin cihazı (stand-in) {serialNo}: https://127.0.0.1:{devicePort} (yerel), http://127.0.0.1:{gatewayPort} (TSM Gateway).");

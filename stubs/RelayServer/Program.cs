@@ -5,6 +5,8 @@
 // Cihaz tarafı:  METHOD /cloudlink/device/{serialNo}/{route...} — programın cevabını 30 sn bekler.
 using System.Collections.Concurrent;
 using System.Net;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 if (args.Length < 2)
@@ -18,14 +20,15 @@ string relayKey = args[1];
 var queue = new ConcurrentQueue<JsonObject>();
 var waiting = new ConcurrentDictionary<long, TaskCompletionSource<(int status, string body)>>();
 long nextId = 0;
+var relaxed = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port));
 var app = builder.Build();
 
-static IResult Json(int status, JsonNode body) => Results.Content(body.ToJsonString(), "application/json", null, status);
-static IResult Error(int status, string code, string title) =>
+IResult Json(int status, JsonNode body) => Results.Content(body.ToJsonString(relaxed), "application/json", null, status);
+IResult Error(int status, string code, string title) =>
     Json(status, new JsonObject { ["status"] = "ERROR", ["error"] = new JsonObject { ["code"] = code, ["title"] = title } });
 bool KeyOk(HttpContext ctx) => ctx.Request.Headers["X-Relay-Key"] == relayKey;
 
@@ -42,10 +45,10 @@ app.MapPost("/cloudlink/respond", async (HttpContext ctx) =>
     if (!KeyOk(ctx)) return Error(401, "ERR_RELAY_KEY", "Aktarma anahtarı geçersiz");
     JsonNode answer;
     try { answer = JsonNode.Parse(await new StreamReader(ctx.Request.Body).ReadToEndAsync()); }
-    catch (System.Text.Json.JsonException) { return Error(400, "ERR_DATA_CORRUPT", "Mesaj hatalı"); }
+    catch (JsonException) { return Error(400, "ERR_DATA_CORRUPT", "Mesaj hatalı"); }
     long id = answer?["id"]?.GetValue<long>() ?? -1;
     if (!waiting.TryRemove(id, out var pending)) return Error(404, "ERR_REQUEST_NOT_FOUND", "Bekleyen istek bulunamadı");
-    pending.TrySetResult((answer["status"]?.GetValue<int>() ?? 200, answer["body"]?.ToJsonString() ?? ""));
+    pending.TrySetResult((answer["status"]?.GetValue<int>() ?? 200, answer["body"]?.ToJsonString(relaxed) ?? ""));
     Console.WriteLine($"#{id} cevaplandı: {answer["status"]}");
     return Json(200, new JsonObject { ["status"] = "SUCCESS" });
 });
