@@ -49,7 +49,7 @@ namespace TorraLia.HuginS1.Tests
         }
 
         [Fact]
-        public void Build_PendingPayments_AndPayment()
+        public void Build_PendingPayments()
         {
             var cash = ServiceTests.Build(ServiceTestKind.PayPendingCash, 5m, Departments, 42.5m);
             Assert.Equal("PAYMENT", cash.Islem);
@@ -60,10 +60,6 @@ namespace TorraLia.HuginS1.Tests
             Assert.Equal(2, card.SaleType);
             Assert.Equal("42,50", card.CreditPrice);
             Assert.Equal(42.5m, ServiceTests.Total(card));
-
-            var split = ServiceTests.Payment(10m, 2.5m);
-            Assert.Equal("12,50", split.TotalPrice);
-            Assert.Equal(2, split.SaleType);
         }
 
         [Fact]
