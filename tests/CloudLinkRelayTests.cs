@@ -42,7 +42,7 @@ namespace TorraLia.HuginS1.Tests
                     WaitFor(() => relay.LastError != null);
                     Assert.Equal("Sunucu bakımda", relay.LastError);
 
-                    WaitFor(() => server.Requests.ToArray().Any(r => r.Path == "/cloudlink/respond"));
+                    WaitFor(() => relay.LastDeviceRequestAt != null);
                     var respond = server.Requests.ToArray().First(r => r.Path == "/cloudlink/respond");
                     var answer = JObject.Parse(respond.Body);
                     Assert.Equal(42, (long)answer["id"]);
@@ -52,7 +52,6 @@ namespace TorraLia.HuginS1.Tests
                     Assert.Equal("GET", server.Requests[0].Method);
                     Assert.Null(relay.LastError);
                     Assert.True(relay.IsConnected);
-                    Assert.NotNull(relay.LastDeviceRequestAt);
 
                     relay.Stop();
                     Assert.False(relay.IsRunning);
