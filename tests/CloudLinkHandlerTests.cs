@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -82,19 +83,30 @@ namespace TorraLia.HuginS1.Tests
         [Fact]
         public void Sale_Completed_MarksPaidWithCleanPayments()
         {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                SaleCompleted();
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+        }
+
+        private static void SaleCompleted()
+        {
             using (WithOrders())
             {
                 Call("GET", "/orders/A1");
                 var sale = Call("POST", "/sales", body:
-                    "{\"orderId\":\"A1\",\"receiptNo\":7,\"zNo\":3,\"totals\":{\"documentTotal\":\"110\",\"netTotal\":\"100.00\"}," +
-                    "\"payments\":[{\"type\":\"EFT_POS\",\"amount\":\"100.004\",\"authorizationCode\":\"123456\",\"cardNumber\":\"4111111111111111\"}]}");
+                    "{\"orderId\":\"A1\",\"receiptNo\":7,\"zNo\":3,\"totals\":{\"documentTotal\":\"110\",\"netTotal\":99.995}," +
+                    "\"payments\":[{\"type\":\"EFT_POS\",\"amount\":100.004,\"authorizationCode\":\"123456\",\"cardNumber\":\"4111111111111111\"}]}");
                 Assert.Equal(200, sale.status);
                 Assert.Matches("^BP\\d{12}0007$", (string)sale.body.SelectToken("data.confirmationCode"));
 
                 var paid = OrderStore.Get("A1");
                 Assert.Equal(OrderState.Paid, paid.State);
                 Assert.Equal("0003_0007", paid.ReceiptId);
-                Assert.Equal(100m, paid.PaidTotal);
+                Assert.Equal(99.995m, paid.PaidTotal);
                 Assert.Equal("DEVICE", paid.PaidBy);
                 Assert.Equal("SN1", paid.PaidSerialNo);
                 var payment = (JObject)paid.Payments.Single();

@@ -186,7 +186,7 @@ namespace TorraLia.HuginS1.CloudLink
             : (int.TryParse(t.ToString(), out var v) ? v : (int?)null);
 
         private static decimal? Amount(JToken t) => t == null ? (decimal?)null
-            : (decimal.TryParse(t.ToString(), NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null);
+            : (decimal.TryParse(Convert.ToString(t, CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null);
 
         private static JObject Metadata() => new JObject {
             ["timestamp"] = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz")
