@@ -63,7 +63,7 @@ namespace TorraLia.HuginS1.Hugin
         public Task<HuginResponse> AddCardPaymentAsync(string documentId, decimal amount, JObject paymentRules = null, CancellationToken ct = default)
         {
             var body = new JObject { ["amount"] = NumberUtil.ToHuginAmount(amount) };
-            if (paymentRules != null) body["paymentRules"] = (JObject)paymentRules.DeepClone();
+            if (paymentRules != null) body["paymentRules"] = paymentRules.DeepClone();
             return SendAsync(HttpMethod.Post, "/v1/documents/" + Uri.EscapeDataString(documentId) + "/payments/EFT_POS", body, _settings.PaymentTimeoutSeconds, ct);
         }
         public Task<HuginResponse> ResumeDocumentAsync(string documentId, CancellationToken ct = default) => SendAsync(HttpMethod.Post, "/v1/documents/" + Uri.EscapeDataString(documentId) + "/resume", null, _settings.PaymentTimeoutSeconds, ct);
