@@ -46,9 +46,8 @@ namespace TorraLia.HuginS1.Integration
                     decimal b = Math.Round(amount / 2, 2);
                     return Sale(new[] { Product("SERVIS TEST KART 1", 1m, b, 0, Dept(0)), Product("SERVIS TEST KART 2", 1m, amount - b, 0, Dept(1)) }, 0m, amount, 2);
                 case ServiceTestKind.SplitPayment:
-                    decimal c = Math.Round(amount / 2, 2), card = Math.Round(amount / 2, 2);
-                    var split = Sale(new[] { Product("SERVIS TEST PARCALI 1", 1m, c, 0, Dept(0)), Product("SERVIS TEST PARCALI 2", 1m, amount - c, 0, Dept(1)) }, card, amount - card, 3);
-                    return split;
+                    decimal c = Math.Round(amount / 2, 2), cash = Math.Round(amount / 2, 2);
+                    return Sale(new[] { Product("SERVIS TEST PARCALI 1", 1m, c, 0, Dept(0)), Product("SERVIS TEST PARCALI 2", 1m, amount - c, 0, Dept(1)) }, cash, amount - cash, 3);
                 case ServiceTestKind.OpenSale:
                     decimal d1 = Math.Round(amount / 2, 2);
                     var open = Sale(new[] { Product("SERVIS TEST ACIK 1", 1m, d1, 0, Dept(0)), Product("SERVIS TEST ACIK 2", 1m, amount - d1, 0, Dept(1)) }, amount, 0m);
