@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using TorraLia.HuginS1.Integration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
